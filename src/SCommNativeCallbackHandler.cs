@@ -137,7 +137,7 @@ namespace ElveRo.CALLAREL.SCommNative {
                     int sz = Marshal.ReadInt32(new IntPtr(pt));
                     pt += Marshal.SizeOf(sz);
                     ComCallbackCode id = (ComCallbackCode)Marshal.ReadInt32(new IntPtr(pt));
-                    pt += Marshal.SizeOf(id);
+                    pt += Marshal.SizeOf((int)id);
                     int data = Marshal.ReadInt32(new IntPtr(pt));
                     pt += Marshal.SizeOf(data);
 

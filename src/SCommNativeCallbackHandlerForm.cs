@@ -247,6 +247,7 @@ namespace ElveRo.CALLAREL.SCommNative {
         private static void MessagePumpThread(object obj) {
             Transfer transfer = obj as Transfer;
             SCommNativeCallbackHandlerForm form = new SCommNativeCallbackHandlerForm();
+            form.CreateHandle();
             transfer.Form = form;
             transfer.Ready = true;
             do {
