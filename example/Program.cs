@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using System.Windows.Forms;
 using ElveRo.CALLAREL.SCommNative;
 using ElveRo.CALLAREL.SCommNative.Stubs;
 using ElveRo.CALLAREL.SCommUtil.Interfaces;
@@ -60,7 +61,7 @@ namespace Example {
             Thread driver = new Thread(delegate () { Run(wnd, SCommDriverStub.SendToForm); });
             driver.Start();
             driver.Join();
-            form.Dispose();
+            form.Invoke(new MethodInvoker(form.Dispose));
             return 0;
         }
     }
