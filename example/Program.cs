@@ -23,7 +23,6 @@ namespace Example {
 
         private static void Subscribe(ISCommCallbackHandler handler) {
             handler.OnCallbackOpen += Print("open");
-            handler.OnCallbackText += Print("text");
             handler.OnCallbackProgress += Print("progress");
             handler.OnCallbackAskCancel += delegate (int data, string text) {
                 Console.WriteLine("  ask-cancel: data {0}, text \"{1}\", answering 1", data, text);
