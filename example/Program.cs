@@ -12,8 +12,6 @@ namespace Example {
     /// </summary>
     public static class Program {
 
-        private delegate int DSend(IntPtr wnd, int drvCode, int id, int data, string text);
-
         private static DCallbackNotification Print(string name) {
             return delegate (int data, string text) {
                 Console.WriteLine("  {0}: data {1}, text \"{2}\"", name, data, text);
@@ -36,28 +34,28 @@ namespace Example {
             };
         }
 
-        private static void Run(IntPtr wnd, DSend send) {
-            send(wnd, SCommDriverStub.DRV_CALLBACK, 0, 1, "COM1");
-            send(wnd, SCommDriverStub.DRV_CALLBACK, 2, 50, "Loading program");
+        private static void Run(IntPtr wnd) {
+            SCommDriverStub.Send(wnd, SCommDriverStub.DRV_CALLBACK, 0, 1, "COM1");
+            SCommDriverStub.Send(wnd, SCommDriverStub.DRV_CALLBACK, 2, 50, "Loading program");
             Console.WriteLine("  driver got answer {0} to ask-cancel",
-                send(wnd, SCommDriverStub.DRV_CALLBACK, 3, 0, "Cancel the transfer?"));
-            send(wnd, SCommDriverStub.DRV_CALLBACK, 6, 0, "Transfer done");
-            send(wnd, SCommDriverStub.DRV_CALLBACK, 9, 4, "Overwrite?");
-            send(wnd, SCommDriverStub.DRV_CALLBACK, 4, 0, "COM1");
+                SCommDriverStub.Send(wnd, SCommDriverStub.DRV_CALLBACK, 3, 0, "Cancel the transfer?"));
+            SCommDriverStub.Send(wnd, SCommDriverStub.DRV_CALLBACK, 6, 0, "Transfer done");
+            SCommDriverStub.Send(wnd, SCommDriverStub.DRV_CALLBACK, 9, 4, "Overwrite?");
+            SCommDriverStub.Send(wnd, SCommDriverStub.DRV_CALLBACK, 4, 0, "COM1");
         }
 
         public static int Main() {
             Console.WriteLine("SCommNativeCallbackHandler:");
             using (SCommNativeCallbackHandler control = new SCommNativeCallbackHandler()) {
                 Subscribe(control);
-                Run(control.CallbackWnd, SCommDriverStub.SendToControl);
+                Run(control.CallbackWnd);
             }
 
             Console.WriteLine("SCommNativeCallbackHandlerForm:");
             SCommNativeCallbackHandlerForm form = SCommNativeCallbackHandlerForm.CreateCallbackForm();
             Subscribe(form);
             IntPtr wnd = form.CallbackWnd;
-            Thread driver = new Thread(delegate () { Run(wnd, SCommDriverStub.SendToForm); });
+            Thread driver = new Thread(delegate () { Run(wnd); });
             driver.Start();
             driver.Join();
             form.Invoke(new MethodInvoker(form.Dispose));

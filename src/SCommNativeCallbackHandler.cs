@@ -19,9 +19,9 @@ namespace ElveRo.CALLAREL.SCommNative {
 
         [StructLayout(LayoutKind.Sequential)]
         protected struct COPYDATASTRUCT {
-            public int dwData;
+            public IntPtr dwData;
             public int cbData;
-            public int lpData;
+            public IntPtr lpData;
         }
 
         protected enum CallbackCode {
@@ -131,9 +131,10 @@ namespace ElveRo.CALLAREL.SCommNative {
         /// <remarks>This is an override of the underlying Windows.Forms.Control WndProc function.</remarks>
         protected override void WndProc(ref Message m) {
             if (m.Msg == WM_COPYDATA) {
-                bool isCallback = (int)m.WParam == (int)ElveRo.CALLAREL.SCommNative.SCommNativeCallbackHandler.CallbackCode.DRV_CALLBACK;
+                COPYDATASTRUCT copyData = (COPYDATASTRUCT)m.GetLParam(typeof(COPYDATASTRUCT));
+                bool isCallback = (long)copyData.dwData == (int)ElveRo.CALLAREL.SCommNative.SCommNativeCallbackHandler.CallbackCode.DRV_CALLBACK;
                 if (isCallback) {
-                    int pt = (int)m.LParam;
+                    long pt = (long)copyData.lpData;
                     int sz = Marshal.ReadInt32(new IntPtr(pt));
                     pt += Marshal.SizeOf(sz);
                     ComCallbackCode id = (ComCallbackCode)Marshal.ReadInt32(new IntPtr(pt));

@@ -13,9 +13,9 @@ namespace ElveRo.CALLAREL.SCommNative {
 
         [StructLayout(LayoutKind.Sequential)]
         protected struct COPYDATASTRUCT {
-            public int dwData;
+            public IntPtr dwData;
             public int cbData;
-            public int lpData;
+            public IntPtr lpData;
         }
 
         [StructLayout(LayoutKind.Sequential)]
@@ -156,16 +156,16 @@ namespace ElveRo.CALLAREL.SCommNative {
             bool bHandled = false;
             if (m.Msg == WM_COPYDATA) {
                 COPYDATASTRUCT copyData = (COPYDATASTRUCT)m.GetLParam(typeof(COPYDATASTRUCT));
-                bool isCallback = copyData.dwData == (int)ElveRo.CALLAREL.SCommNative.SCommNativeCallbackHandlerForm.CallbackCode.DRV_CALLBACK;
-                if (isCallback && copyData.lpData != 0 && copyData.cbData >= Marshal.SizeOf(typeof(PCALLBACKSTRUCT))) {
-                    PCALLBACKSTRUCT data = (PCALLBACKSTRUCT)Marshal.PtrToStructure((IntPtr)copyData.lpData, typeof(PCALLBACKSTRUCT));
+                bool isCallback = (long)copyData.dwData == (int)ElveRo.CALLAREL.SCommNative.SCommNativeCallbackHandlerForm.CallbackCode.DRV_CALLBACK;
+                if (isCallback && copyData.lpData != IntPtr.Zero && copyData.cbData >= Marshal.SizeOf(typeof(PCALLBACKSTRUCT))) {
+                    PCALLBACKSTRUCT data = (PCALLBACKSTRUCT)Marshal.PtrToStructure(copyData.lpData, typeof(PCALLBACKSTRUCT));
                     int extraSize = Math.Min(data.m_Size, copyData.cbData) - Marshal.SizeOf(typeof(PCALLBACKSTRUCT));
                     string text = "";
                     if (extraSize > 0) {
-                        IntPtr extraptr = (IntPtr)(copyData.lpData + Marshal.SizeOf(typeof(PCALLBACKSTRUCT)));
+                        IntPtr extraptr = (IntPtr)((long)copyData.lpData + Marshal.SizeOf(typeof(PCALLBACKSTRUCT)));
                         byte[] extraBytes = new byte[extraSize];
                         Marshal.Copy(extraptr, extraBytes, 0, extraSize);
-                        text = Encoding.ASCII.GetString(extraBytes);
+                        text = Encoding.ASCII.GetString(extraBytes).TrimEnd('\0');
 
                     }
                     int ret = 0;

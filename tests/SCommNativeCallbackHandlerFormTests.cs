@@ -12,7 +12,7 @@ namespace ElveRo.CALLAREL.SCommNative.Tests {
         private static int SendFromDriverThread(SCommNativeCallbackHandlerForm form, int drvCode, int id, int data, string text, out Thread driver) {
             IntPtr wnd = form.CallbackWnd;
             int result = -1;
-            driver = new Thread(delegate () { result = SCommDriverStub.SendToForm(wnd, drvCode, id, data, text); });
+            driver = new Thread(delegate () { result = SCommDriverStub.Send(wnd, drvCode, id, data, text); });
             driver.IsBackground = true;
             driver.Start();
             Assert.True(driver.Join(5000), "the driver's message was not handled");

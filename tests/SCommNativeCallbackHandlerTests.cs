@@ -33,7 +33,7 @@ namespace ElveRo.CALLAREL.SCommNative.Tests {
                 handler.OnCallbackMsgOkCancel += Record(got, 7);
                 handler.OnCallbackMsgButton += Record(got, 8);
                 for (int id = 0; id <= 8; id++) {
-                    SCommDriverStub.SendToControl(handler.CallbackWnd, SCommDriverStub.DRV_CALLBACK, id, 10 + id, "text " + id);
+                    SCommDriverStub.Send(handler.CallbackWnd, SCommDriverStub.DRV_CALLBACK, id, 10 + id, "text " + id);
                     sent.Add(id + ":" + (10 + id) + ":text " + id);
                 }
             }
@@ -49,9 +49,9 @@ namespace ElveRo.CALLAREL.SCommNative.Tests {
                     got.Add(id + ":" + data + ":" + text);
                     return 0;
                 };
-                SCommDriverStub.SendToControl(handler.CallbackWnd, SCommDriverStub.DRV_CALLBACK, 9, 5, "yes or no");
-                SCommDriverStub.SendToControl(handler.CallbackWnd, SCommDriverStub.DRV_CALLBACK, 10, 6, "");
-                SCommDriverStub.SendToControl(handler.CallbackWnd, SCommDriverStub.DRV_CALLBACK - 1, 0, 7, "not a callback");
+                SCommDriverStub.Send(handler.CallbackWnd, SCommDriverStub.DRV_CALLBACK, 9, 5, "yes or no");
+                SCommDriverStub.Send(handler.CallbackWnd, SCommDriverStub.DRV_CALLBACK, 10, 6, "");
+                SCommDriverStub.Send(handler.CallbackWnd, SCommDriverStub.DRV_CALLBACK - 1, 0, 7, "not a callback");
             }
             Assert.Equal(new[] { "9:5:yes or no", "10:6:" }, got);
         }
