@@ -132,7 +132,7 @@ namespace ElveRo.CALLAREL.SCommNative {
         protected override void WndProc(ref Message m) {
             if (m.Msg == WM_COPYDATA) {
                 COPYDATASTRUCT copyData = (COPYDATASTRUCT)m.GetLParam(typeof(COPYDATASTRUCT));
-                bool isCallback = (long)copyData.dwData == (int)ElveRo.CALLAREL.SCommNative.SCommNativeCallbackHandler.CallbackCode.DRV_CALLBACK;
+                bool isCallback = (long)copyData.dwData == (int)CallbackCode.DRV_CALLBACK;
                 if (isCallback) {
                     long pt = (long)copyData.lpData;
                     int sz = Marshal.ReadInt32(new IntPtr(pt));

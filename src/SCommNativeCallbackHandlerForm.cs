@@ -156,7 +156,7 @@ namespace ElveRo.CALLAREL.SCommNative {
             bool bHandled = false;
             if (m.Msg == WM_COPYDATA) {
                 COPYDATASTRUCT copyData = (COPYDATASTRUCT)m.GetLParam(typeof(COPYDATASTRUCT));
-                bool isCallback = (long)copyData.dwData == (int)ElveRo.CALLAREL.SCommNative.SCommNativeCallbackHandlerForm.CallbackCode.DRV_CALLBACK;
+                bool isCallback = (long)copyData.dwData == (int)CallbackCode.DRV_CALLBACK;
                 if (isCallback && copyData.lpData != IntPtr.Zero && copyData.cbData >= Marshal.SizeOf(typeof(PCALLBACKSTRUCT))) {
                     PCALLBACKSTRUCT data = (PCALLBACKSTRUCT)Marshal.PtrToStructure(copyData.lpData, typeof(PCALLBACKSTRUCT));
                     int extraSize = Math.Min(data.m_Size, copyData.cbData) - Marshal.SizeOf(typeof(PCALLBACKSTRUCT));
@@ -251,7 +251,7 @@ namespace ElveRo.CALLAREL.SCommNative {
             transfer.Form = form;
             transfer.Ready = true;
             do {
-                System.Windows.Forms.Application.DoEvents();
+                Application.DoEvents();
                 Thread.Sleep(5);
             } while (!form.IsDisposed);
         }
