@@ -162,7 +162,7 @@ namespace ElveRo.CALLAREL.SCommNative {
                     int extraSize = Math.Min(data.m_Size, copyData.cbData) - Marshal.SizeOf(typeof(PCALLBACKSTRUCT));
                     string text = "";
                     if (extraSize > 0) {
-                        IntPtr extraptr = (IntPtr)((long)copyData.lpData + Marshal.SizeOf(typeof(PCALLBACKSTRUCT)));
+                        IntPtr extraptr = copyData.lpData + Marshal.SizeOf(typeof(PCALLBACKSTRUCT));
                         byte[] extraBytes = new byte[extraSize];
                         Marshal.Copy(extraptr, extraBytes, 0, extraSize);
                         text = Encoding.ASCII.GetString(extraBytes).TrimEnd('\0');
